@@ -18,10 +18,10 @@ public sealed class ClientConnection
     {
         _tcpClient = tcpClient;
         var stream = tcpClient.GetStream();
-        _reader = new StreamReader(stream, Encoding.UTF8, leaveOpen: true);
+        _reader = new StreamReader(stream, Encoding.UTF8, true, 1024, leaveOpen: true);
         // No byte-order mark is written, and lines end with a bare "\n". AutoFlush sends each line
         // immediately.
-        _writer = new StreamWriter(stream, new UTF8Encoding(false), leaveOpen: true)
+        _writer = new StreamWriter(stream, new UTF8Encoding(false), 1024, leaveOpen: true)
         {
             AutoFlush = true,
             NewLine = "\n"
