@@ -75,6 +75,7 @@ public sealed class MainForm : Form
         _minutes.Minimum = 1;
         _minutes.Maximum = 1440;
         _minutes.Value = 60;
+        _minutes.RightToLeft = RightToLeft.No;
         _message.Width = 300;
         _commands.Dock = DockStyle.Fill;
         _commands.Controls.Add(new Label { Text = _t.Minutes, AutoSize = true, Margin = new Padding(4, 14, 0, 0) });

@@ -68,8 +68,8 @@ public sealed class SessionOverlayForm : Form
         _details.Font = new Font("Segoe UI", 11);
         _details.TextAlign = ContentAlignment.MiddleCenter;
 
-        _header.Controls.Add(_title);
         _header.Controls.Add(_closeButton);
+        _header.Controls.Add(_title);
         _root.Controls.Add(_header, 0, 0);
         _root.Controls.Add(_time, 0, 1);
         _root.Controls.Add(_details, 0, 2);
