@@ -36,6 +36,24 @@ namespace CafeControl.Admin
         public bool CanManageSettings { get; set; }
         public bool CanManageEmployees { get; set; }
         public bool CanManageLicense { get; set; }
+
+        /// <summary>
+        /// Passwords are kept as "pbkdf2$iterations$salt$hash" (PBKDF2 with SHA-256), never as plain
+        /// text.
+        /// </summary>
+        public static string HashPassword(string password, byte[]? salt = null, int iterations = 100_000)
+        {
+            salt ??= RandomNumberGenerator.GetBytes(16);
+            using var pbkdf2 = new Rfc2898DeriveBytes(password, salt, iterations, HashAlgorithmName.SHA256);
+            return $"pbkdf2${iterations}${Convert.ToBase64String(salt)}${Convert.ToBase64String(pbkdf2.GetBytes(32))}";
+        }
+
+        public bool PasswordMatches(string password)
+        {
+            var parts = Password.Split('$');
+            return parts.Length == 4 && parts[0] == "pbkdf2" && int.TryParse(parts[1], out var iterations)
+                && HashPassword(password, Convert.FromBase64String(parts[2]), iterations) == Password;
+        }
     }
 
     public sealed class LoginForm : Form
@@ -185,7 +203,7 @@ namespace CafeControl.Admin
             var found = _employees.FirstOrDefault(e =>
                 e.Active &&
                 string.Equals(e.UserName, _user.Text, StringComparison.OrdinalIgnoreCase) &&
-                string.Equals(e.Password, _pass.Text, StringComparison.Ordinal));
+                e.PasswordMatches(_pass.Text));
             if (found != null)
             {
                 Employee = found;

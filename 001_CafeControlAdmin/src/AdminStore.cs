@@ -69,6 +69,13 @@ public sealed class AdminStore
 
         // After loading, there is always at least one active employee with a user name.
         EnsureDefaultEmployee();
+        // Plain-text passwords, as older files hold them, are hashed and saved at once.
+        var plain = Employees.Where(e => !e.Password.StartsWith("pbkdf2$", StringComparison.Ordinal)).ToList();
+        plain.ForEach(e => e.Password = EmployeeRecord.HashPassword(e.Password));
+        if (plain.Count > 0)
+        {
+            Save();
+        }
     }
 
     public void Save()
@@ -117,7 +124,8 @@ public sealed class AdminStore
     /// <summary>
     /// This runs only when no employee is both active and named. It clears the list, which drops
     /// inactive accounts, and adds one administrator with every permission. That account takes its
-    /// credentials from settings, or from the fallbacks when those are blank.
+    /// credentials from settings, or from the fallbacks when those are blank, and keeps the password
+    /// hashed.
     /// </summary>
     private void EnsureDefaultEmployee()
     {
@@ -130,7 +138,7 @@ public sealed class AdminStore
         Employees.Add(new EmployeeRecord
         {
             UserName = string.IsNullOrWhiteSpace(Settings.AdminUserName) ? "admin" : Settings.AdminUserName,
-            Password = string.IsNullOrWhiteSpace(Settings.AdminPassword) ? "admin123" : Settings.AdminPassword,
+            Password = EmployeeRecord.HashPassword(string.IsNullOrWhiteSpace(Settings.AdminPassword) ? "admin123" : Settings.AdminPassword),
             DisplayName = "Administrator",
             IsAdmin = true,
             CanStartSessions = true,

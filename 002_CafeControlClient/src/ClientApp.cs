@@ -89,9 +89,12 @@ public sealed class LockForm : Form
             Dock = DockStyle.Fill,
             FlowDirection = FlowDirection.LeftToRight,
             WrapContents = false,
+            AutoSize = true,
+            AutoSizeMode = AutoSizeMode.GrowAndShrink,
             Padding = new Padding(0, 8, 0, 0)
         };
-        // With no anchors the button row keeps its own size.
+        // With no anchors the button row keeps its own size, which fits its contents, and stays
+        // centered in its cell.
         actions.Anchor = AnchorStyles.None;
 
         _password.Width = 220;

@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace CafeControl.Client;
@@ -77,9 +78,10 @@ internal static class Program
     }
 
     /// <summary>
-    /// Wraps each argument in quotes and escapes backslashes and quotes, so values with spaces stay
-    /// one argument after the restart.
+    /// Wraps each argument in quotes and escapes quotes, doubling only the backslashes before a quote
+    /// or at the end, as Windows reads them, so values with spaces or backslashes stay unchanged
+    /// after the restart.
     /// </summary>
-    static string QuoteArg(string value) => "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+    static string QuoteArg(string value) => "\"" + Regex.Replace(Regex.Replace(value, @"(\\*)""", @"$1$1\"""), @"(\\+)\z", "$1$1") + "\"";
     static string[] _args = Array.Empty<string>();
 }

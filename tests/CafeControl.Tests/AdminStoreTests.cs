@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using CafeControl.Admin;
 using Xunit;
 
@@ -15,7 +16,8 @@ public class AdminStoreTests
 
         Assert.True(File.Exists(file));
         var admin = Assert.Single(store.Employees);
-        Assert.Equal(("admin", "admin123", true), (admin.UserName, admin.Password, admin.CanManageLicense));
+        Assert.Equal(("admin", true, true), (admin.UserName, admin.PasswordMatches("admin123"), admin.CanManageLicense));
+        Assert.DoesNotContain("\"password\": \"admin123\"", File.ReadAllText(file));
 
         store.Settings.HourlyRate = 7;
         store.Save();
@@ -26,6 +28,13 @@ public class AdminStoreTests
         reloaded.Load();
 
         Assert.Equal(7, reloaded.Settings.HourlyRate);
+
+        reloaded.Save();
+        File.WriteAllText(file, Regex.Replace(File.ReadAllText(file), "\"password\": \"[^\"]*\"", "\"password\": \"plain\""));
+        var older = new AdminStore();
+        older.Load();
+        Assert.True(older.Employees[0].PasswordMatches("plain"));
+        Assert.DoesNotContain("\"plain\"", File.ReadAllText(file));
     }
 
     [Fact]

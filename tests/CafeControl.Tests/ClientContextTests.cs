@@ -109,8 +109,10 @@ public sealed class ClientContextTests : IDisposable
         {
             var password = Ui.Find<TextBox>(LockScreen).Single();
             password.Text = "admin123";
-            Ui.Find<Button>(LockScreen).Single().PerformClick();
-            Assert.Contains(Ui.Find<Label>(LockScreen), l => l.Text == "Wrong password");
+            var unlock = Ui.Find<Button>(LockScreen).Single();
+            unlock.PerformClick();
+            var error = Ui.Find<Label>(LockScreen).Single(l => l.Text == "Wrong password");
+            Assert.All(new Control[] { unlock, error }, c => Assert.True(c.Parent!.ClientRectangle.Contains(c.Bounds), c.Text));
             Assert.True(LockScreen.Visible);
             password.Text = "s3cret";
             Ui.Find<Button>(LockScreen).Single().PerformClick();

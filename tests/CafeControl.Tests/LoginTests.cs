@@ -10,8 +10,8 @@ public class LoginTests
     {
         var employees = new List<EmployeeRecord>
         {
-            new() { UserName = "admin", Password = "admin123" },
-            new() { UserName = "former", Password = "pw", Active = false }
+            new() { UserName = "admin", Password = EmployeeRecord.HashPassword("admin123") },
+            new() { UserName = "former", Password = EmployeeRecord.HashPassword("pw"), Active = false }
         };
 
         Ui.Run(() =>
