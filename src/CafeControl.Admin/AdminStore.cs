@@ -1,4 +1,5 @@
 using System.Text.Json;
+using CafeControl.Shared;
 
 namespace CafeControl.Admin;
 
@@ -138,7 +139,7 @@ public sealed class AdminStore
         Employees.Add(new EmployeeRecord
         {
             UserName = string.IsNullOrWhiteSpace(Settings.AdminUserName) ? "admin" : Settings.AdminUserName,
-            Password = EmployeeRecord.HashPassword(string.IsNullOrWhiteSpace(Settings.AdminPassword) ? "admin123" : Settings.AdminPassword),
+            Password = EmployeeRecord.HashPassword(string.IsNullOrWhiteSpace(Settings.AdminPassword) ? Protocol.DefaultAdminPassword : Settings.AdminPassword),
             DisplayName = "Administrator",
             IsAdmin = true,
             CanStartSessions = true,

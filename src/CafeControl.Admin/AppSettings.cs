@@ -1,3 +1,5 @@
+using CafeControl.Shared;
+
 namespace CafeControl.Admin;
 
 /// <summary>
@@ -15,8 +17,8 @@ public sealed class AppSettings
     public DateTimeOffset? LicenseExpiresAt { get; set; }
     public DateTimeOffset? LicenseValidUntil { get; set; }
     public string AdminUserName { get; set; } = "admin";
-    public string PairingKey { get; set; } = "change-me-1234";
-    public string AdminPassword { get; set; } = "admin123";
+    public string PairingKey { get; set; } = Protocol.DefaultPairingKey;
+    public string AdminPassword { get; set; } = Protocol.DefaultAdminPassword;
     public string Language { get; set; } = "ar";
     /// <summary>
     /// Must stay equal to the replacement name in AdminStore.Load, which also resets empty names to

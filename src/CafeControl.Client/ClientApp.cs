@@ -1,10 +1,12 @@
+using CafeControl.Shared;
+
 namespace CafeControl.Client;
 
 public sealed class ClientSettings
 {
     public string ServerHost { get; set; } = "";
-    public string PairingKey { get; set; } = "change-me-1234";
-    public string AdminPassword { get; set; } = "admin123";
+    public string PairingKey { get; set; } = Protocol.DefaultPairingKey;
+    public string AdminPassword { get; set; } = Protocol.DefaultAdminPassword;
 
     /// <summary>
     /// Positional arguments: host, pairing key, admin password. Missing ones fall back to the
@@ -13,8 +15,8 @@ public sealed class ClientSettings
     public static ClientSettings FromArgs(string[] args) => new()
     {
         ServerHost = args.ElementAtOrDefault(0) ?? "",
-        PairingKey = args.ElementAtOrDefault(1) ?? "change-me-1234",
-        AdminPassword = args.ElementAtOrDefault(2) ?? "admin123"
+        PairingKey = args.ElementAtOrDefault(1) ?? Protocol.DefaultPairingKey,
+        AdminPassword = args.ElementAtOrDefault(2) ?? Protocol.DefaultAdminPassword
     };
 }
 
