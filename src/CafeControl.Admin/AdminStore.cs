@@ -54,14 +54,14 @@ public sealed class AdminStore
         }
 
         // A list that is absent or null in the file loads as empty.
-        Settings = stored?.Settings ?? new AppSettings();
-        Sessions = stored?.Sessions ?? [];
-        Activities = stored?.Activities ?? [];
-        Employees = stored?.Employees ?? [];
-        DeviceRates = stored?.DeviceRates ?? [];
-        DevicePower = stored?.DevicePower ?? [];
-        Members = stored?.Members ?? [];
-        MemberPayments = stored?.MemberPayments ?? [];
+        Settings = stored.Settings ?? new AppSettings();
+        Sessions = stored.Sessions ?? [];
+        Activities = stored.Activities ?? [];
+        Employees = stored.Employees ?? [];
+        DeviceRates = stored.DeviceRates ?? [];
+        DevicePower = stored.DevicePower ?? [];
+        Members = stored.Members ?? [];
+        MemberPayments = stored.MemberPayments ?? [];
         // An empty name, or either listed name, is replaced with the current default.
         if (string.IsNullOrWhiteSpace(Settings.AppName) || string.Equals(Settings.AppName, "cafe كافي", StringComparison.OrdinalIgnoreCase) || string.Equals(Settings.AppName, "Cafe Control", StringComparison.OrdinalIgnoreCase))
         {
